@@ -62,7 +62,12 @@ namespace Example
             Directory.CreateDirectory(folder);
             foreach (PatchItemInfo pii in PatchFunction.GetListInfo(ms))
             {
-                string path = Path.Combine(folder, pii.FileName);
+                string path = Path.GetFullPath(Path.Combine(folder, pii.FileName));
+                if (!path.StartsWith(Path.GetFullPath(folder + Path.DirectorySeparatorChar)))
+                {
+                    Console.WriteLine(pii.FileName + " is outside " + folder);
+                    return 1;
+                }
                 byte[] bytes = PatchFunction.Decompress(PatchFunction.GetFileBytes(ms, pii));
                 File.WriteAllBytes(path, bytes);
                 bool same = PatchFunction.md5_hash(path) == pii.md5;

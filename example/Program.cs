@@ -60,10 +60,11 @@ namespace Example
                 return 1;
             }
             Directory.CreateDirectory(folder);
+            string root = Path.GetFullPath(folder + Path.DirectorySeparatorChar);
             foreach (PatchItemInfo pii in PatchFunction.GetListInfo(ms))
             {
                 string path = Path.GetFullPath(Path.Combine(folder, pii.FileName));
-                if (!path.StartsWith(Path.GetFullPath(folder + Path.DirectorySeparatorChar)))
+                if (!path.StartsWith(root))
                 {
                     Console.WriteLine(pii.FileName + " is outside " + folder);
                     return 1;

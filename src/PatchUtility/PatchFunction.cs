@@ -70,8 +70,7 @@ namespace PatchUtility
         /// </summary>
         public static byte[] Decompress(Byte[] data)
         {
-            Byte[] returnValue = SevenZipHelper.Decompress(data);
-            return returnValue;
+            return SevenZipHelper.Decompress(data);
         }
         
         /// <summary>
@@ -79,8 +78,7 @@ namespace PatchUtility
         /// </summary>
         public static byte[] Compress(Byte[] data)
         {
-            Byte[] returnValue = SevenZipHelper.Compress(data);
-            return returnValue;
+            return SevenZipHelper.Compress(data);
         }
 
         /// <summary>
@@ -171,8 +169,7 @@ namespace PatchUtility
             byte[] bytes = new byte[fs.Length];
             fs.Position = 0;
             fs.Read(bytes, 0, bytes.Length);
-            MemoryStream ms = new MemoryStream(bytes);
-            return ms;
+            return new MemoryStream(bytes);
         }
 
         /// <summary>

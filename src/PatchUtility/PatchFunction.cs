@@ -93,9 +93,9 @@ namespace PatchUtility
                 if (VersionCode == NextVersion)
                 {
                     PatchItemInfo[] systemPii = GetListInfo(ms);
-                    Int64 FilesLen = GetListLen(ms);
+                    Int64 ListLen = GetListLen(ms);
                     //记录下载包的长度
-                    Int64 length = FilesLen + 32;
+                    Int64 length = ListLen + 32;
                     for (int i = 0; i < systemPii.Length; i++)
                     {
                         length += systemPii[i].FileSize;
@@ -181,8 +181,8 @@ namespace PatchUtility
             {
                 FileStream fs = new FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 MD5CryptoServiceProvider crypto = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                byte[] ob = crypto.ComputeHash(fs);            
-                string md5 = System.BitConverter.ToString(ob);
+                byte[] hash = crypto.ComputeHash(fs);            
+                string md5 = System.BitConverter.ToString(hash);
                 md5 = md5.Replace("-", "");
                 fs.Close();
                 fs.Dispose();
@@ -203,10 +203,10 @@ namespace PatchUtility
             MemoryStream memoryStream = new MemoryStream(10 * 1024);
             serializer.Serialize(memoryStream, obj);
             memoryStream.Seek(0, SeekOrigin.Begin);
-            byte[] rulWriter = new byte[memoryStream.Length];
-            memoryStream.Read(rulWriter, 0, rulWriter.Length);
+            byte[] bytes = new byte[memoryStream.Length];
+            memoryStream.Read(bytes, 0, bytes.Length);
             memoryStream.Close();
-            return (rulWriter);
+            return bytes;
         }
 
         /// <summary>
